@@ -35,7 +35,6 @@ using Landanix.Plugin.Common;
 using Landanix.Plugin.Connections.Extensions;
 using Landanix.Plugin.Progress;
 using IDateTime = Landanix.Plugin.Scheduler.Core.IDateTime;
-using IHttpClientFactory = Landanix.Plugin.Connections.IHttpClientFactory;
 
 namespace Landanix.Plugin;
 

@@ -12,7 +12,6 @@ using Landanix.Plugin.Logging;
 using Landanix.Plugin.Properties;
 using Landanix.Plugin.Repositories;
 using CameraEntity = Landanix.Plugin.Common.JsonObjects.CameraEntity;
-using IHttpClientFactory = Landanix.Plugin.Connections.IHttpClientFactory;
 using Range = Landanix.Plugin.Common.JsonObjects.Range;
 
 namespace Landanix.Plugin.Camera;

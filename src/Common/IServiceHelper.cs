@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using Axis.Acs.ServiceApi.Services.AcsServer.Version;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Landanix.Plugin.Common.JsonObjects;

@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Web;
-using Axis.Acs.ServiceApi.Services.AcsServer.Version;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -15,7 +14,6 @@ using Landanix.Plugin.Logging;
 using Landanix.Plugin.Properties;
 using Landanix.Plugin.Repositories;
 using File = System.IO.File;
-using HttpResponse = Axis.Acs.ServiceApi.Services.AcsServer.Utility.HttpResponse;
 using JsonException = System.Text.Json.JsonException;
 
 namespace Landanix.Plugin.Configuration;

@@ -5,12 +5,10 @@ using System.Threading;
 
 using System.Threading.Tasks;
 
-using Axis.Acs.ServiceApi.Services.AcsServer.Utility;
 
 
 using Landanix.Plugin.Common.JsonObjects;
 
-using Landanix.Plugin.Connections.Model;
 
 using Landanix.Plugin.Events.Model;
 
@@ -21,8 +19,8 @@ namespace Landanix.Plugin.Connections
 {
 
     /// <summary>
-    /// Shares its name with System.Net.Http.IHttpClientFactory. Files that see both must alias this
-    /// one, as CameraService does.
+    /// Shares its name with System.Net.Http.IHttpClientFactory. The project file aliases the name to
+    /// this one for every file (a global using).
     /// </summary>
     public interface IHttpClientFactory
 

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Axis.Acs.ServiceApi.Services.AcsServer.EventCategories;
 using Landanix.Plugin.Common.JsonObjects;
 using Landanix.Plugin.Connections;
-using Landanix.Plugin.Connections.Model;
 using Landanix.Plugin.Repositories;
 
 namespace Landanix.Plugin.EventCategories;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using Axis.Acs.ServiceApi.Services.AcsServer.LongPolling;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Landanix.Plugin.Common;
@@ -11,7 +10,6 @@ using Landanix.Plugin.Common.JsonObjects;
 using Landanix.Plugin.Configuration;
 using Landanix.Plugin.Events.Model;
 using Landanix.Plugin.EventCategories;
-using Landanix.Plugin.Exceptions;
 using Landanix.Plugin.Logging;
 using Landanix.Plugin.Telemetry;
 

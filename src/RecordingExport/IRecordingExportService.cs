@@ -7,6 +7,8 @@ namespace Landanix.Plugin.RecordingExport
 {
     /// <summary>
     /// Export-server calls; each one needs the token obtained by an earlier sign-in.
+    /// Exports recordings to a remote archive: create the virtual camera and container, upload footage,
+    /// then mark the export complete with TreeDoneAsync.
     /// </summary>
     public interface IRecordingExportService
     {

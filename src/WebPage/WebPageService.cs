@@ -2,6 +2,7 @@ using Landanix.Plugin.Common;
 using Landanix.Plugin.Common.JsonObjects;
 using Landanix.Plugin.Connections;
 using System.Text.Json;
+using Range = Landanix.Plugin.Common.JsonObjects.Range;
 
 
 namespace Landanix.Plugin.WebPage;
