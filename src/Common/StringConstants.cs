@@ -43,6 +43,9 @@ public static class StringConstants
     public const string GetRecordedMediaUrl = "Acs/Api/RecordingFacade/GetRecordedMedia";
     public const string GetRecordingsUrl = "Acs/Api/RecordingFacade/GetRecordings";
     public const string GetBookmarksUrl = "Acs/Api/BookmarkFacade/GetBookmarks";
+    public const string GetScheduleListUrl = "Acs/Api/ScheduleFacade/GetScheduleList";
+    public const string GetTelemetrySettingsUrl = "Acs/Api/TelemetryFacade/GetTelemetrySettings";
+    public const string SendTelemetryUrl = "Acs/Api/TelemetryFacade/SendTelemetry";
 
     // Local ACS events
     public const string ScheduleChangedEvent = "ScheduleChanged";

@@ -14,11 +14,23 @@ internal sealed class EmptyRegistry : IRegistryService
 }
 
 /// <summary>
-/// The HTTP edge: each GET to the destination is answered by Answer (null gives 500).
+/// The HTTP edge: each GET is answered by Answer (null gives 500 from the destination), each JSON
+/// post is kept in Posts and succeeds.
 /// </summary>
-internal sealed class DestinationHttpDouble : IHttpClientFactory
+internal sealed class HttpDouble : IHttpClientFactory
 {
     public Func<string, object> Answer { get; set; } = _ => null;
+
+    public List<(string Path, object Body)> Posts { get; } = [];
+
+    public Task<TResponse> GetAsync<TResponse>(string url, CancellationToken ct) =>
+        Task.FromResult(JsonSerializer.Deserialize<TResponse>(JsonSerializer.Serialize(Answer(url))));
+
+    public Task<bool> PostAsync<TRequest>(string apiPath, TRequest request, CancellationToken ct)
+    {
+        lock (Posts) Posts.Add((apiPath, request));
+        return Task.FromResult(true);
+    }
 
     public Task<HttpResponseMessage> GetAsync(string url, string remoteServerUri, Dictionary<string, string> headers, CancellationToken ct) =>
         Task.FromResult(Answer(url) is { } body
@@ -26,9 +38,7 @@ internal sealed class DestinationHttpDouble : IHttpClientFactory
             : new HttpResponseMessage(HttpStatusCode.InternalServerError));
 
     public Task<TResponse> PostAsync<TResponse, TRequest>(string apiPath, TRequest request, CancellationToken ct) => throw new NotSupportedException();
-    public Task<bool> PostAsync<TRequest>(string apiPath, TRequest request, CancellationToken ct) => throw new NotSupportedException();
     public Task<HttpResponseMessage> PostAsync(string apiPath, HttpContent httpContent, Dictionary<string, string> headers, CancellationToken ct, string mediaType = "video/x-matroska") => throw new NotSupportedException();
-    public Task<TResponse> GetAsync<TResponse>(string url, CancellationToken ct) => throw new NotSupportedException();
     public Task<TResponse> SendAsync<TResponse, TRequest>(string apiPath, TRequest request, CancellationToken ct) => throw new NotSupportedException();
     public Task<HttpContent> GetByteStreamAsync(string url) => throw new NotSupportedException();
     public StringContent GetStringContentData<T>(T obj) => throw new NotSupportedException();

@@ -68,10 +68,10 @@ public class EventCategorySynchronizationTests
         new() { Id = RemoteOnly.ToString(), Name = "remote", Color = "green" },
     ];
 
-    private static (IEventCategorySynchronizationService, LocalCategories, DestinationHttpDouble) Create()
+    private static (IEventCategorySynchronizationService, LocalCategories, HttpDouble) Create()
     {
         var local = new LocalCategories();
-        var destination = new DestinationHttpDouble { Answer = _ => Remote };
+        var destination = new HttpDouble { Answer = _ => Remote };
         var services = new ServiceCollection().AddLogging()
             .AddSingleton(new Configuration.Configuration(new EmptyRegistry()))
             .AddSingleton<IHttpClientFactory>(destination)
