@@ -28,6 +28,8 @@ public static class StringConstants
     public const string Never = "Never";
     public const string Progress = "Step {0}: attempt {1} of {2} failed";
 
+    public const string UserTokenHeader = "X-User-Token";
+
     // Named HTTP clients
     public const string HttpClientLocalAcsServer = "LocalAcsServer";
     public const string HttpClientRemoteAcsServer = "RemoteAcsServer";
@@ -42,7 +44,11 @@ public static class StringConstants
     public const string EventLogUrl = "Acs/Api/LogFacade/AddEventEntry";
     public const string GetRecordedMediaUrl = "Acs/Api/RecordingFacade/GetRecordedMedia";
     public const string GetRecordingsUrl = "Acs/Api/RecordingFacade/GetRecordings";
+    public const string ExportRecordingUrl = "Acs/Api/RecordingFacade/ExportRecording";
     public const string GetBookmarksUrl = "Acs/Api/BookmarkFacade/GetBookmarks";
+    public const string GetApiVersionUrl = "Acs/Api/ServerFacade/GetApiVersion";
+    public const string GetServerNameUrl = "Acs/Api/ServerFacade/GetServerName";
+    public const string GetServerLanguageUrl = "Acs/Api/ServerFacade/GetServerLanguage";
     public const string GetScheduleListUrl = "Acs/Api/ScheduleFacade/GetScheduleList";
     public const string GetTelemetrySettingsUrl = "Acs/Api/TelemetryFacade/GetTelemetrySettings";
     public const string SendTelemetryUrl = "Acs/Api/TelemetryFacade/SendTelemetry";
