@@ -77,6 +77,7 @@ public static class AcsStandIn
     public static WebApplication Build(string[] args)
     {
         var builder = WebApplication.CreateSlimBuilder(args);
+        builder.WebHost.UseKestrelHttpsConfiguration();
         var data = JsonSerializer.Deserialize<StandInData>(File.ReadAllText(builder.Configuration["Data"]!), Json)!;
         var output = Directory.CreateDirectory(builder.Configuration["Output"]!).FullName;
         var certificate = CreateCertificate(data.ServerName, builder.Configuration["Certificate"]);
@@ -104,9 +105,9 @@ public static class AcsStandIn
         var key = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(":" + data.ApiKey));
         app.Use((context, next) => context.Request.Headers.Authorization == key ? next(context) : Refuse(context, 401));
 
-        app.MapGet(StringConstants.GetApiVersionUrl, () => data.ApiVersion);
-        app.MapGet(StringConstants.GetServerNameUrl, () => data.ServerName);
-        app.MapGet(StringConstants.GetServerLanguageUrl, () => data.Language);
+        app.MapGet(StringConstants.GetApiVersionUrl, () => Results.Json(data.ApiVersion));
+        app.MapGet(StringConstants.GetServerNameUrl, () => Results.Json(data.ServerName));
+        app.MapGet(StringConstants.GetServerLanguageUrl, () => Results.Json(data.Language));
         app.MapGet(StringConstants.GetScheduleListUrl, () => data.Schedules);
         app.MapGet(StringConstants.GetTelemetrySettingsUrl, () => new { MayShareAnonymousData = data.TelemetryAllowed, SessionId = "", UserId = "", DeploymentEnvironment = "stand-in" });
         app.MapPost("Acs/Api/" + StringConstants.CameraListFacadeUrl, () => new Cameras { CameraList = data.Cameras });

@@ -1,0 +1,77 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using AcsServer;
+using Landanix.Plugin.Common;
+using Landanix.Plugin.Configuration;
+using Landanix.Plugin.Models;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+
+namespace Landanix.Plugin.Tests;
+
+/// <summary>
+/// The test run's machine: a registry folder and a data folder of its own, and the two ACS stand-ins
+/// (stubs/AcsServer with its data files) started once, in this process.
+/// </summary>
+internal static class StandIns
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), $"landanix-tests-{Environment.ProcessId}");
+    private static readonly Lazy<Task<(WebApplication Local, WebApplication Destination)>> Started = new(StartAsync);
+
+    public static string AcsKey => Path.Combine(Root, "registry", "HKEY_LOCAL_MACHINE", RegistryService.AcsServerRegistryKey.Replace('\\', '/'));
+
+    [ModuleInitializer]
+    internal static void PrepareMachine()
+    {
+        Environment.SetEnvironmentVariable("REGISTRY_ROOT", Path.Combine(Root, "registry"));
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, StringConstants.ComponentDataPathFile), Path.Combine(Root, "data"));
+    }
+
+    public static Task<(WebApplication Local, WebApplication Destination)> StartedAsync() => Started.Value;
+
+    public static string DestinationUri => Started.Value.Result.Destination.Urls.Single() + "/";
+
+    public static string DestinationCertificate => File.ReadAllText(Path.Combine(Root, "destination.pem"));
+
+    private static async Task<(WebApplication, WebApplication)> StartAsync()
+    {
+        var local = await StartAsync("local");
+        var destination = await StartAsync("destination");
+        Directory.CreateDirectory(AcsKey);
+        File.WriteAllText(Path.Combine(AcsKey, RegistryService.ExternalApiKeyName), "local-api-key");
+        File.WriteAllText(Path.Combine(AcsKey, RegistryService.ExternalApiPortName), new Uri(local.Urls.Single()).Port.ToString());
+        File.WriteAllText(Path.Combine(AcsKey, RegistryService.ExternalApiPublicCertificatePathName), Path.Combine(Root, "local.pem"));
+        return (local, destination);
+    }
+
+    private static async Task<WebApplication> StartAsync(string role)
+    {
+        var app = AcsStandIn.Build(["--Data", Path.Combine(AppContext.BaseDirectory, "StandIn", role + ".json"), "--Output", Path.Combine(Root, role),
+            "--Certificate", Path.Combine(Root, role + ".pem"), "--urls", "https://127.0.0.1:0", "--Logging:LogLevel:Default", "Warning"]);
+        await app.StartAsync();
+        return app;
+    }
+
+    /// <summary>
+    /// The program's own service registrations (Program.CreateHostBuilder), built, not started.
+    /// </summary>
+    public static IHost ProgramHost() =>
+        ((IHostBuilder)typeof(Program).GetMethod("CreateHostBuilder", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [Array.Empty<string>()])!).Build();
+
+    /// <summary>
+    /// The service's database at its own path, migrated as the program migrates it, emptied.
+    /// </summary>
+    public static async Task<DatabaseContext> DatabaseAsync(IServiceProvider services)
+    {
+        var context = await services.GetRequiredService<IDbContextFactory<DatabaseContext>>().CreateDbContextAsync();
+        await context.Database.MigrateAsync();
+        context.Cameras.RemoveRange(context.Cameras);
+        context.Config.RemoveRange(context.Config);
+        context.RecordedMedia.RemoveRange(context.RecordedMedia);
+        context.Bookmarks.RemoveRange(context.Bookmarks);
+        await context.SaveChangesAsync();
+        return context;
+    }
+}
