@@ -116,6 +116,8 @@ public class ApplicationConfigService : GenericServiceBase<ApplicationConfigServ
                 return false;
             }
 
+            candidate.Id = stored.Id;
+
             ValidConfigurationSetEvent?.Invoke(this, EventArgs.Empty);
             return true;
         }

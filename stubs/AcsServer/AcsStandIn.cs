@@ -34,6 +34,9 @@ public sealed class StandInData
     public string ApiVersion { get; set; } = "1.0";
     public string ApiKey { get; set; }
     public bool TelemetryAllowed { get; set; }
+    /// <summary>
+    /// The destination refuses uploaded files and bookmarks (503).
+    /// </summary>
     public bool RefuseUploads { get; set; }
     public List<CameraInfo> Cameras { get; set; } = [];
     public List<RecordingData> Recordings { get; set; } = [];
@@ -78,6 +81,7 @@ public static class AcsStandIn
     {
         var builder = WebApplication.CreateSlimBuilder(args);
         builder.WebHost.UseKestrelHttpsConfiguration();
+        builder.Services.ConfigureHttpJsonOptions(options => options.SerializerOptions.PropertyNamingPolicy = null);
         var data = JsonSerializer.Deserialize<StandInData>(File.ReadAllText(builder.Configuration["Data"]!), Json)!;
         var output = Directory.CreateDirectory(builder.Configuration["Output"]!).FullName;
         var certificate = CreateCertificate(data.ServerName, builder.Configuration["Certificate"]);
@@ -246,10 +250,11 @@ public static class AcsStandIn
                 return Results.Ok();
             });
         });
-        app.MapPost(StringConstants.StoreAcsBookmark, (AcsBookmarkDto bookmark, HttpRequest request) => state.Locked(() =>
+        app.MapPost(StringConstants.StoreAcsBookmark, (AcsBookmarkDto bookmark, HttpRequest request) => data.RefuseUploads ? Results.StatusCode(503) : state.Locked(() =>
         {
             bookmarks.Add(new() { ["CameraId"] = Header(request, StringConstants.HeaderContainerUserId), ["Name"] = bookmark.Name, ["Description"] = bookmark.Description, ["Time"] = bookmark.Time.ToString("o") });
             state.Save("bookmarks.json", bookmarks);
+            return Results.Ok();
         }));
     }
 
@@ -335,38 +340,39 @@ public static class AcsStandIn
     /// </summary>
     public static byte[] Matroska(DateTime start, DateTime end)
     {
+        static VInt Id(ulong encoded) => VInt.FromEncoded(encoded);
         var stream = new MemoryStream();
         var writer = new EbmlWriter(stream);
-        using (var header = writer.StartMasterElement(VInt.MakeId(0x1A45DFA3)))
+        using (var header = writer.StartMasterElement(Id(0x1A45DFA3)))
         {
-            header.WriteAscii(VInt.MakeId(0x4282), "matroska");
+            header.WriteAscii(Id(0x4282), "matroska");
         }
 
-        using (var segment = writer.StartMasterElement(VInt.MakeId(0x18538067)))
+        using (var segment = writer.StartMasterElement(Id(0x18538067)))
         {
-            using (var info = segment.StartMasterElement(VInt.MakeId(0x1549A966)))
+            using (var info = segment.StartMasterElement(Id(0x1549A966)))
             {
-                info.Write(VInt.MakeId(0x2AD7B1), 1_000_000UL);
-                info.Write(VInt.MakeId(0x4461), start);
+                info.Write(Id(0x2AD7B1), 1_000_000UL);
+                info.Write(Id(0x4461), start);
             }
 
-            using (var tracks = segment.StartMasterElement(VInt.MakeId(0x1654AE6B)))
-            using (var track = tracks.StartMasterElement(VInt.MakeId(0xAE)))
+            using (var tracks = segment.StartMasterElement(Id(0x1654AE6B)))
+            using (var track = tracks.StartMasterElement(Id(0xAE)))
             {
-                track.Write(VInt.MakeId(0xD7), 1UL);
-                track.Write(VInt.MakeId(0x83), 1UL);
-                track.WriteAscii(VInt.MakeId(0x86), "V_MPEG4/ISO/AVC");
+                track.Write(Id(0xD7), 1UL);
+                track.Write(Id(0x83), 1UL);
+                track.WriteAscii(Id(0x86), "V_MPEG4/ISO/AVC");
             }
 
             var milliseconds = (long)(end - start).TotalMilliseconds;
             for (long second = 0; second * 1000 < milliseconds; second++)
             {
-                using var cluster = segment.StartMasterElement(VInt.MakeId(0x1F43B675));
-                cluster.Write(VInt.MakeId(0xE7), (ulong)(second * 1000));
+                using var cluster = segment.StartMasterElement(Id(0x1F43B675));
+                cluster.Write(Id(0xE7), (ulong)(second * 1000));
                 for (var frame = 0; frame < 10 && second * 1000 + frame * 100 < milliseconds; frame++)
                 {
                     var relative = (short)(frame * 100);
-                    cluster.Write(VInt.MakeId(0xA3), [0x81, (byte)(relative >> 8), (byte)relative, frame == 0 ? (byte)0x80 : (byte)0, 0, 0, 0, 1]);
+                    cluster.Write(Id(0xA3), [0x81, (byte)(relative >> 8), (byte)relative, frame == 0 ? (byte)0x80 : (byte)0, 0, 0, 0, 1]);
                 }
             }
         }

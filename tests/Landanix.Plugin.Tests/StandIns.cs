@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using AcsServer;
@@ -37,19 +40,49 @@ internal static class StandIns
 
     private static async Task<(WebApplication, WebApplication)> StartAsync()
     {
-        var local = await StartAsync("local");
+        var nats = await StartNatsAsync();
+        var local = await StartAsync("local", "--Nats", nats);
         var destination = await StartAsync("destination");
         Directory.CreateDirectory(AcsKey);
         File.WriteAllText(Path.Combine(AcsKey, RegistryService.ExternalApiKeyName), "local-api-key");
         File.WriteAllText(Path.Combine(AcsKey, RegistryService.ExternalApiPortName), new Uri(local.Urls.Single()).Port.ToString());
         File.WriteAllText(Path.Combine(AcsKey, RegistryService.ExternalApiPublicCertificatePathName), Path.Combine(Root, "local.pem"));
+        File.WriteAllText(Path.Combine(AcsKey, RegistryService.NatsAddressName), nats);
         return (local, destination);
     }
 
-    private static async Task<WebApplication> StartAsync(string role)
+    /// <summary>
+    /// Debian's nats-server on a free loopback port, ended with the test run.
+    /// </summary>
+    private static async Task<string> StartNatsAsync()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var nats = Process.Start(new ProcessStartInfo("nats-server", $"-a 127.0.0.1 -p {port}") { RedirectStandardError = true })!;
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => nats.Kill();
+        for (var tries = 0; tries < 50; tries++)
+        {
+            try
+            {
+                using var client = new TcpClient();
+                await client.ConnectAsync(IPAddress.Loopback, port);
+                break;
+            }
+            catch (SocketException)
+            {
+                await Task.Delay(100);
+            }
+        }
+
+        return $"nats://127.0.0.1:{port}";
+    }
+
+    private static async Task<WebApplication> StartAsync(string role, params string[] more)
     {
         var app = AcsStandIn.Build(["--Data", Path.Combine(AppContext.BaseDirectory, "StandIn", role + ".json"), "--Output", Path.Combine(Root, role),
-            "--Certificate", Path.Combine(Root, role + ".pem"), "--urls", "https://127.0.0.1:0", "--Logging:LogLevel:Default", "Warning"]);
+            "--Certificate", Path.Combine(Root, role + ".pem"), "--urls", "https://127.0.0.1:0", "--Logging:LogLevel:Default", "Warning", .. more]);
         await app.StartAsync();
         return app;
     }
@@ -61,17 +94,13 @@ internal static class StandIns
         ((IHostBuilder)typeof(Program).GetMethod("CreateHostBuilder", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [Array.Empty<string>()])!).Build();
 
     /// <summary>
-    /// The service's database at its own path, migrated as the program migrates it, emptied.
+    /// The service's database at its own path, new, migrated as the program migrates it.
     /// </summary>
     public static async Task<DatabaseContext> DatabaseAsync(IServiceProvider services)
     {
         var context = await services.GetRequiredService<IDbContextFactory<DatabaseContext>>().CreateDbContextAsync();
+        await context.Database.EnsureDeletedAsync();
         await context.Database.MigrateAsync();
-        context.Cameras.RemoveRange(context.Cameras);
-        context.Config.RemoveRange(context.Config);
-        context.RecordedMedia.RemoveRange(context.RecordedMedia);
-        context.Bookmarks.RemoveRange(context.Bookmarks);
-        await context.SaveChangesAsync();
         return context;
     }
 }
