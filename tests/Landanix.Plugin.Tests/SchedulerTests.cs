@@ -39,18 +39,11 @@ public class SchedulerTests
             .AddSingleton<IHttpClientFactory, HttpDouble>()
             .AddSingleton<TelemetryData>()
             .AddSingleton<ITelemetryService, TelemetryService>()
-            .AddTransient<IEventService, EventService>()
-            .AddSingleton<ILongPollingService, LongPollingService>()
             .AddSingleton<IScheduleService, ScheduleService>()
-            .AddSingleton<IBackupStateAndEventService, BackupStateAndEventService>()
             .AddSingleton<IComponentReadyService, ComponentReadyService>()
             .AddSingleton<IDateTime, FixedDateTime>()
-            .AddSingleton<IManualJobService, ManualJobService>()
-            .AddSingleton<ManualJobManagerService>()
             .AddSingleton(s => new ScheduleManagerService(s.GetService<ILogger<ScheduleManagerService>>(), s.GetService<IDateTime>()))
-            .AddHostedService<ScheduleWorker>()
-            .AddHostedService<ManualJobWorker>()
-            .AddHostedService<ProgressService>();
+            .AddHostedService<ScheduleWorker>();
         more?.Invoke(services);
         return services.BuildServiceProvider();
     }
@@ -66,11 +59,15 @@ public class SchedulerTests
     [Fact]
     public async Task RunNowJobRunsAndProgressReportsRunningThenNotRunning()
     {
-        await using var services = Services();
-        await StartAsync(services);
+        using var host = StandIns.ProgramHost();
+        var services = host.Services;
+        foreach (var hosted in services.GetServices<IHostedService>().Where(s => s is ManualJobWorker or ProgressService))
+        {
+            await hosted.StartAsync(CancellationToken.None);
+        }
+
         var longPolling = services.GetRequiredService<ILongPollingService>();
         var seenWhileRunning = new TaskCompletionSource<string>();
-
         services.GetRequiredService<IManualJobService>().EnqueueRunNowJob(_ =>
         {
             seenWhileRunning.SetResult(longPolling.GetLatestEvent().Single().EventName);

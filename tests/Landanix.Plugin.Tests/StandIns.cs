@@ -2,6 +2,8 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Runtime.CompilerServices;
 using AcsServer;
 using Landanix.Plugin.Common;
@@ -30,6 +32,14 @@ internal static class StandIns
     {
         Environment.SetEnvironmentVariable("REGISTRY_ROOT", Path.Combine(Root, "registry"));
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, StringConstants.ComponentDataPathFile), Path.Combine(Root, "data"));
+
+        // The program's own HTTPS certificate: a PFX with an empty password.
+        var component = Directory.CreateDirectory(Path.Combine(AcsKey, StringConstants.RegistryComponentName, StringConstants.ComponentId)).FullName;
+        using var key = RSA.Create(2048);
+        using var certificate = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        File.WriteAllBytes(Path.Combine(Root, "plugin.pfx"), certificate.Export(X509ContentType.Pfx, string.Empty));
+        File.WriteAllText(Path.Combine(component, "CertificatePath"), Path.Combine(Root, "plugin.pfx"));
     }
 
     public static Task<(WebApplication Local, WebApplication Destination)> StartedAsync() => Started.Value;
@@ -43,7 +53,6 @@ internal static class StandIns
         var nats = await StartNatsAsync();
         var local = await StartAsync("local", "--Nats", nats);
         var destination = await StartAsync("destination");
-        Directory.CreateDirectory(AcsKey);
         File.WriteAllText(Path.Combine(AcsKey, RegistryService.ExternalApiKeyName), "local-api-key");
         File.WriteAllText(Path.Combine(AcsKey, RegistryService.ExternalApiPortName), new Uri(local.Urls.Single()).Port.ToString());
         File.WriteAllText(Path.Combine(AcsKey, RegistryService.ExternalApiPublicCertificatePathName), Path.Combine(Root, "local.pem"));

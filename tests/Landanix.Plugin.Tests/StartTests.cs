@@ -1,6 +1,4 @@
 using System.Reflection;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Landanix.Plugin.Common;
 using Landanix.Plugin.Common.JsonObjects;
@@ -17,17 +15,6 @@ public class StartTests
     public async Task TheServiceStartsAgainstTheStandIns()
     {
         await StandIns.StartedAsync();
-        var component = Directory.CreateDirectory(Path.Combine(StandIns.AcsKey, StringConstants.RegistryComponentName, StringConstants.ComponentId)).FullName;
-        var pfx = Path.Combine(StandIns.Root, "plugin.pfx");
-        using (var key = RSA.Create(2048))
-        {
-            using var certificate = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-                .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
-            File.WriteAllBytes(pfx, certificate.Export(X509ContentType.Pfx, string.Empty));
-        }
-
-        File.WriteAllText(Path.Combine(component, "CertificatePath"), pfx);
-
         // Started as Program.Main starts it; never stopped, since a stopping SrPlugin ends the process.
         var host = StandIns.ProgramHost();
         await (Task)typeof(Program).GetMethod("CreateDbIfNotExistsAsync", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [host])!;
