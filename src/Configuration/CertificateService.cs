@@ -21,7 +21,7 @@ public class CertificateService : GenericServiceBase<CertificateService>, ICerti
     }
 
     public bool ValidateCertificate(HttpRequestMessage request, X509Certificate2 certificate, X509Chain chain, SslPolicyErrors errors) =>
-        certificate != null && configuration.ServerCertificate != null && certificate.RawDataMemory.Span.SequenceEqual(configuration.ServerCertificate.RawDataMemory.Span);
+        Same(certificate, configuration.ServerCertificate);
 
     public bool ValidateDestinationServerCertificate(HttpRequestMessage request, X509Certificate2 certificate, X509Chain chain, SslPolicyErrors errors)
     {
@@ -31,7 +31,7 @@ public class CertificateService : GenericServiceBase<CertificateService>, ICerti
         }
 
         using var destination = LoadDestinationCertificate();
-        return certificate != null && destination != null && certificate.RawDataMemory.Span.SequenceEqual(destination.RawDataMemory.Span);
+        return Same(certificate, destination);
     }
 
     public bool TryGetServerCertificate()
@@ -59,6 +59,9 @@ public class CertificateService : GenericServiceBase<CertificateService>, ICerti
             .SelectMany(extension => extension.EnumerateIPAddresses())
             .Select(address => address.ToString())
             .ToList() ?? new List<string>();
+
+    private static bool Same(X509Certificate2 presented, X509Certificate2 trusted) =>
+        presented != null && trusted != null && presented.RawDataMemory.Span.SequenceEqual(trusted.RawDataMemory.Span);
 
     /// <summary>
     /// The configuration holds the certificate as base64 DER or as PEM; null when it is neither.
