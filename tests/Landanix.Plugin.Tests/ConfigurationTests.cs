@@ -5,6 +5,7 @@ using System.Security.Cryptography.X509Certificates;
 using Landanix.Plugin.Common;
 using Landanix.Plugin.Common.JsonObjects;
 using Landanix.Plugin.Configuration;
+using Landanix.Plugin.DataExport;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -57,6 +58,19 @@ public class ConfigurationTests
         Assert.True(StringEncryption.TryDecrypt(stored.AuthHeaderValue, out var key));
         Assert.Equal(file.ApiKey, key);
         Assert.Equal(1, set);
+    }
+
+    [Fact]
+    public async Task SigningInToADestinationWhereNothingListensFails()
+    {
+        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var host = StandIns.ProgramHost();
+
+        Assert.False(await host.Services.GetRequiredService<IExportAuthenticationService>()
+            .AuthenticateAsync($"https://127.0.0.1:{port}/", "destination-api-key", CancellationToken.None));
     }
 
     [Fact]
