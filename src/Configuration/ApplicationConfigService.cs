@@ -88,9 +88,9 @@ public class ApplicationConfigService : GenericServiceBase<ApplicationConfigServ
         try
         {
             if (configFile == null || string.IsNullOrWhiteSpace(configFile.ApiKey) ||
-                !Uri.TryCreate(configFile.RemoteServerUri, UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps)
+                !Uri.TryCreate(configFile.RemoteServerUri, UriKind.Absolute, out _))
             {
-                LogWarning("The configuration file lacks a key or an HTTPS destination.");
+                LogWarning("The configuration file lacks a key or a destination address.");
                 return false;
             }
 

@@ -9,5 +9,5 @@ public static class Extensions
     /// <summary>
     /// Makes a value safe for an HTTP header (percent-encoded UTF-8); the receiving side decodes it.
     /// </summary>
-    public static string EncodeString(this string value) => Uri.EscapeDataString(value ?? string.Empty);
+    public static string EncodeString(this string value) => Uri.EscapeDataString(value);
 }

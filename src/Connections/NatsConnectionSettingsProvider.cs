@@ -8,5 +8,5 @@ namespace Landanix.Plugin.Connections;
 /// </summary>
 public class NatsConnectionSettingsProvider(IRegistryService registryService) : INatsConnectionSettingsProvider
 {
-    public string Url => registryService.GetAcsServerValue(RegistryService.NatsAddressName) ?? "nats://localhost:4222";
+    public string Url => registryService.GetAcsServerValue(RegistryService.NatsAddressName);
 }

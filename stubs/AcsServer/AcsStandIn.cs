@@ -113,7 +113,7 @@ public static class AcsStandIn
         app.MapGet(StringConstants.GetServerNameUrl, () => Results.Json(data.ServerName));
         app.MapGet(StringConstants.GetServerLanguageUrl, () => Results.Json(data.Language));
         app.MapGet(StringConstants.GetScheduleListUrl, () => data.Schedules);
-        app.MapGet(StringConstants.GetTelemetrySettingsUrl, () => new { MayShareAnonymousData = data.TelemetryAllowed, SessionId = "", UserId = "", DeploymentEnvironment = "stand-in" });
+        app.MapGet(StringConstants.GetTelemetrySettingsUrl, () => new { MayShareAnonymousData = data.TelemetryAllowed });
         app.MapPost("Acs/Api/" + StringConstants.CameraListFacadeUrl, () => new Cameras { CameraList = data.Cameras });
 
         var pages = state.Load<List<WebPageData>>("webpages.json") ?? [];

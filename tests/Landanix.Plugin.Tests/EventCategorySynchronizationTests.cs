@@ -73,7 +73,7 @@ public class EventCategorySynchronizationTests
         var local = new LocalCategories();
         var destination = new HttpDouble { Answer = _ => Remote };
         var services = new ServiceCollection().AddLogging()
-            .AddSingleton(new Configuration.Configuration(new EmptyRegistry()))
+            .AddSingleton(new Configuration.Configuration(new EmptyRegistry()) { AuthenticationToken = "token" })
             .AddSingleton<IHttpClientFactory>(destination)
             .AddSingleton<IClientFactory>(local)
             .AddTransient<IEventCategoryService, EventCategoryService>()

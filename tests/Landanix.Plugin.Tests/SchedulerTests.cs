@@ -59,6 +59,7 @@ public class SchedulerTests
     [Fact]
     public async Task RunNowJobRunsAndProgressReportsRunningThenNotRunning()
     {
+        await StandIns.StartedAsync();
         using var host = StandIns.ProgramHost();
         var services = host.Services;
         foreach (var hosted in services.GetServices<IHostedService>().Where(s => s is ManualJobWorker or ProgressService))
