@@ -50,8 +50,9 @@ public class BackupTests
         var destinationId = configuration.CreateUniqueCameraId("c01_entrance");
         var files = Read<Dictionary<string, ContainerData>>("containers.json").Values.Where(c => c.UserId == destinationId)
             .Select(c => Assert.Single(c.Files)).OrderBy(f => f["StartTime"]).ToList();
-        Assert.Equal(["2026-12-01T08:00:00.0000000Z", "2026-12-01T09:00:00.0000000Z"], files.Select(f => f["StartTime"]));
-        Assert.Equal(["2026-12-01T08:00:28.9000000Z", "2026-12-01T09:00:10.9000000Z"], files.Select(f => f["StopTime"]));
+        var day = StandIns.RecordingDay;
+        Assert.Equal([$"{day}T08:00:00.0000000Z", $"{day}T09:00:00.0000000Z"], files.Select(f => f["StartTime"]));
+        Assert.Equal([$"{day}T08:00:28.9000000Z", $"{day}T09:00:10.9000000Z"], files.Select(f => f["StopTime"]));
         Assert.Equal(2, await database.RecordedMedia.CountAsync(r => r.RecordingUploaded == 1 && r.CameraId == "c01_entrance"));
         Assert.False(await database.RecordedMedia.AnyAsync(r => r.CameraId == "c02_parking"));
         Assert.Equal("b1", await database.Bookmarks.Where(b => b.BookmarkUploaded).Select(b => b.BookmarkId).SingleAsync());

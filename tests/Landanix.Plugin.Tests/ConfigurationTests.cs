@@ -6,6 +6,7 @@ using Landanix.Plugin.Common;
 using Landanix.Plugin.Common.JsonObjects;
 using Landanix.Plugin.Configuration;
 using Landanix.Plugin.DataExport;
+using Landanix.Plugin.Events;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -87,17 +88,25 @@ public class ConfigurationTests
     }
 
     [Fact]
-    public async Task ALostLongPollingSessionFailsWithTheServersAnswer()
+    public async Task ALostLongPollingSessionIsReplacedByANewOne()
     {
         await StandIns.StartedAsync();
         using var host = StandIns.ProgramHost();
-        host.Services.GetRequiredService<Configuration.Configuration>().DownloadIp = "127.0.0.1";
+        var configuration = host.Services.GetRequiredService<Configuration.Configuration>();
+        configuration.DownloadIp = "127.0.0.1";
+        configuration.SessionId = "lost";
         host.Services.GetRequiredService<ICertificateService>().TryGetServerCertificate();
-        var http = host.Services.GetRequiredService<IHttpClientFactory>();
+        using var stop = new CancellationTokenSource();
 
-        var failure = await Assert.ThrowsAsync<HttpRequestException>(() =>
-            http.SendAsync<List<Event>, DeviceEventsSession>(StringConstants.GetEventsUrl, new DeviceEventsSession { SessionId = "unknown" }, CancellationToken.None));
-        Assert.Contains("ConcurrencyException", failure.Message);
+        var polling = host.Services.GetRequiredService<ILongPollingService>().StartInBackgroundAsync(stop.Token);
+        for (var i = 0; i < 100 && configuration.SessionId == "lost"; i++)
+        {
+            await Task.Delay(100);
+        }
+
+        stop.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => polling);
+        Assert.Contains(configuration.SessionId, File.ReadAllText(Path.Combine(StandIns.Root, "local", "sessions.json")));
     }
 
     private static X509Certificate2 Certificate(params IPAddress[] addresses)

@@ -25,6 +25,12 @@ internal static class StandIns
     public static readonly string Root = Path.Combine(Path.GetTempPath(), $"landanix-tests-{Environment.ProcessId}");
     private static readonly Lazy<Task<(WebApplication Local, WebApplication Destination)>> Started = new(StartAsync);
 
+    /// <summary>
+    /// The day of the local stand-in's recordings and bookmarks in the tests: yesterday, so that none
+    /// is ever old enough for the backup to remove it.
+    /// </summary>
+    public static readonly string RecordingDay = DateTime.UtcNow.AddDays(-1).ToString("yyyy-MM-dd");
+
     public static string AcsKey => Path.Combine(Root, "registry", "HKEY_LOCAL_MACHINE", RegistryService.AcsServerRegistryKey.Replace('\\', '/'));
 
     [ModuleInitializer]
@@ -90,7 +96,9 @@ internal static class StandIns
 
     private static async Task<WebApplication> StartAsync(string role, params string[] more)
     {
-        var app = AcsStandIn.Build(["--Data", Path.Combine(AppContext.BaseDirectory, "StandIn", role + ".json"), "--Output", Path.Combine(Root, role),
+        var data = Path.Combine(Root, role + ".json");
+        File.WriteAllText(data, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "StandIn", role + ".json")).Replace("2026-12-01", RecordingDay));
+        var app = AcsStandIn.Build(["--Data", data, "--Output", Path.Combine(Root, role),
             "--Certificate", Path.Combine(Root, role + ".pem"), "--urls", "https://127.0.0.1:0", "--Logging:LogLevel:Default", "Warning", .. more]);
         await app.StartAsync();
         return app;

@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Text;
 using System.Text.Json;
 using Landanix.Plugin.Common;
 using Landanix.Plugin.Common.JsonObjects;
@@ -25,5 +26,19 @@ public class StartTests
         Assert.Equal(StringConstants.RecordingReplicatorPageId.ToString(), Assert.Single(pages).Key);
         var cameras = await host.Services.GetRequiredService<ICamerasRepository>().GetCamerasAsync();
         Assert.Equal(["c01_entrance", "c02_parking"], cameras.Select(c => c.CameraId));
+
+        // An ACS event reaches the service's long poll and is applied.
+        var configuration = host.Services.GetRequiredService<Configuration.Configuration>();
+        Assert.False(configuration.MaySendTelemetryData);
+        using var acs = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator });
+        acs.DefaultRequestHeaders.Authorization = new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(":local-api-key")));
+        (await acs.PostAsync((await StandIns.StartedAsync()).Local.Urls.Single() + "/StandIn/Events", new StringContent(
+            """[{"EventName":"TelemetrySettingsChanged","EventData":{"IsEnabled":true}}]""", Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+        for (var i = 0; i < 300 && !configuration.MaySendTelemetryData; i++)
+        {
+            await Task.Delay(100);
+        }
+
+        Assert.True(configuration.MaySendTelemetryData);
     }
 }
