@@ -64,14 +64,10 @@ public class ConfigurationTests
     [Fact]
     public async Task SigningInToADestinationWhereNothingListensFails()
     {
-        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
         using var host = StandIns.ProgramHost();
 
         Assert.False(await host.Services.GetRequiredService<IExportAuthenticationService>()
-            .AuthenticateAsync($"https://127.0.0.1:{port}/", "destination-api-key", CancellationToken.None));
+            .AuthenticateAsync($"https://127.0.0.1:{StandIns.FreePort()}/", "destination-api-key", CancellationToken.None));
     }
 
     [Fact]
@@ -99,10 +95,7 @@ public class ConfigurationTests
         using var stop = new CancellationTokenSource();
 
         var polling = host.Services.GetRequiredService<ILongPollingService>().StartInBackgroundAsync(stop.Token);
-        for (var i = 0; i < 100 && configuration.SessionId == "lost"; i++)
-        {
-            await Task.Delay(100);
-        }
+        await StandIns.WaitUntil(() => configuration.SessionId != "lost");
 
         stop.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => polling);

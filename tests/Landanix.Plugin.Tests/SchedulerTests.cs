@@ -76,7 +76,7 @@ public class SchedulerTests
         });
 
         Assert.Equal(StringConstants.BackupIsRunningState, await seenWhileRunning.Task.WaitAsync(TimeSpan.FromSeconds(10)));
-        await WaitUntil(() => longPolling.GetLatestEvent().Single().EventName == StringConstants.BackupIsNotRunningState);
+        await StandIns.WaitUntil(() => longPolling.GetLatestEvent().Single().EventName == StringConstants.BackupIsNotRunningState);
     }
 
     [Fact]
@@ -91,7 +91,7 @@ public class SchedulerTests
         await StartAsync(services);
 
         services.GetRequiredService<IComponentReadyService>().SetReady();
-        await WaitUntil(() => manager.NextRunTime == Now.AddMinutes(3));
+        await StandIns.WaitUntil(() => manager.NextRunTime == Now.AddMinutes(3));
         Assert.False(manager.IsJobNeverSchedule);
         Assert.False(manager.IsInProgress);
 
@@ -123,15 +123,5 @@ public class SchedulerTests
         await telemetry.SendTelemetryEventsAndExceptionsAsync(CancellationToken.None);
         Assert.Equal(StringConstants.SendTelemetryUrl, Assert.Single(http.Posts).Path);
         Assert.Equal(0, data.TotalNumberOfRecordingsSent);
-    }
-
-    private static async Task WaitUntil(Func<bool> condition)
-    {
-        for (var i = 0; i < 100 && !condition(); i++)
-        {
-            await Task.Delay(100);
-        }
-
-        Assert.True(condition());
     }
 }

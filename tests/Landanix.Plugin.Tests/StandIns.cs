@@ -71,10 +71,7 @@ internal static class StandIns
     /// </summary>
     private static async Task<string> StartNatsAsync()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = FreePort();
         var nats = Process.Start(new ProcessStartInfo("nats-server", $"-a 127.0.0.1 -p {port}") { RedirectStandardError = true })!;
         AppDomain.CurrentDomain.ProcessExit += (_, _) => nats.Kill();
         for (var tries = 0; tries < 50; tries++)
@@ -92,6 +89,31 @@ internal static class StandIns
         }
 
         return $"nats://127.0.0.1:{port}";
+    }
+
+    /// <summary>
+    /// A loopback port that nothing listens on.
+    /// </summary>
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    /// <summary>
+    /// Waits up to the given seconds for the condition, then asserts it.
+    /// </summary>
+    public static async Task WaitUntil(Func<bool> condition, int seconds = 10)
+    {
+        for (var i = 0; i < seconds * 10 && !condition(); i++)
+        {
+            await Task.Delay(100);
+        }
+
+        Assert.True(condition());
     }
 
     private static async Task<WebApplication> StartAsync(string role, params string[] more)

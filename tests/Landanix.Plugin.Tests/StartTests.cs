@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using Landanix.Plugin.Common;
 using Landanix.Plugin.Common.JsonObjects;
+using Landanix.Plugin.Connections.Extensions;
 using Landanix.Plugin.Repositories;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -15,7 +16,7 @@ public class StartTests
     [Fact]
     public async Task TheServiceStartsAgainstTheStandIns()
     {
-        await StandIns.StartedAsync();
+        var (local, _) = await StandIns.StartedAsync();
         // Started as Program.Main starts it; never stopped, since a stopping SrPlugin ends the process.
         var host = StandIns.ProgramHost();
         await (Task)typeof(Program).GetMethod("CreateDbIfNotExistsAsync", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [host])!;
@@ -31,14 +32,9 @@ public class StartTests
         var configuration = host.Services.GetRequiredService<Configuration.Configuration>();
         Assert.False(configuration.MaySendTelemetryData);
         using var acs = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator });
-        acs.DefaultRequestHeaders.Authorization = new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(":local-api-key")));
-        (await acs.PostAsync((await StandIns.StartedAsync()).Local.Urls.Single() + "/StandIn/Events", new StringContent(
+        acs.DefaultRequestHeaders.Authorization = new("Basic", ":local-api-key".ToBase64());
+        (await acs.PostAsync(local.Urls.Single() + "/StandIn/Events", new StringContent(
             """[{"EventName":"TelemetrySettingsChanged","EventData":{"IsEnabled":true}}]""", Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
-        for (var i = 0; i < 300 && !configuration.MaySendTelemetryData; i++)
-        {
-            await Task.Delay(100);
-        }
-
-        Assert.True(configuration.MaySendTelemetryData);
+        await StandIns.WaitUntil(() => configuration.MaySendTelemetryData, 30);
     }
 }
