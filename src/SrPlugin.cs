@@ -21,8 +21,8 @@ namespace Landanix.Plugin;
 
 /// <summary>
 /// Hosted service that performs the whole startup sequence once. Any exception inside the main try
-/// block is reported and then terminates the entire process with exit code 1, not just this
-/// service.
+/// block, unless the service is being stopped, is reported and then terminates the entire process
+/// with exit code 1, not just this service.
 /// </summary>
 public class SrPlugin : BackgroundService
 {
@@ -131,27 +131,28 @@ public class SrPlugin : BackgroundService
             // Ready is signalled only after every setup step above has completed without throwing.
             componentReadyService.SetReady();
 
-            try
+            while (!ct.IsCancellationRequested)
             {
-                await longPollingService.StartInBackgroundAsync(ct);
-            }
-            catch (TaskCanceledException)
-            {
-                logger.LogInformation("Service is being stopped from Service Manager in Windows or ACS.");
-                // The rethrow reaches the outer catch, which also reports it and exits the
-                // process.
-                throw;
-            }
-            catch (Exception e) when (e.IsNotFatal())
-            {
-                logger.LogWarning(e, $"Lost connection to ACS with error: {e}");
-                telemetryData.AddOrUpdateTelemetryErrors(e.Message, e.StackTrace);
-                // After the reconnect wait the method returns; polling is not started again within
-                // this method.
-                await WaitForAcsToBeRunningAndSetIpAddressAsync(ct);
+                try
+                {
+                    await longPollingService.StartInBackgroundAsync(ct);
+                }
+                catch (TaskCanceledException)
+                {
+                    logger.LogInformation("Service is being stopped from Service Manager in Windows or ACS.");
+                    // The rethrow ends the service as cancelled; the outer catch lets a stop pass.
+                    throw;
+                }
+                catch (Exception e) when (e.IsNotFatal())
+                {
+                    logger.LogWarning(e, $"Lost connection to ACS with error: {e}");
+                    telemetryData.AddOrUpdateTelemetryErrors(e.Message, e.StackTrace);
+                    // Polling starts again once ACS answers.
+                    await WaitForAcsToBeRunningAndSetIpAddressAsync(ct);
+                }
             }
         }
-        catch (Exception e)
+        catch (Exception e) when (!ct.IsCancellationRequested)
         {
             await ExceptionHelper.HandleExceptionAsync(e, logger,
                 telemetryService, telemetryData, e.Message);

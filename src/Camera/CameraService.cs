@@ -95,8 +95,8 @@ public class CameraService : GenericServiceBase<CameraService>, ICameraService
                 ? Localization.CheckedSelectAllCameras
                 : Localization.ClearedSelectAllCameras,
             selected
-                ? Localization.ResourceManager.GetString("CheckedSelectAllCameras", Localization.Culture)
-                : Localization.ResourceManager.GetString("ClearedSelectAllCameras", Localization.Culture));
+                ? Localization.ResourceManager.GetString("CheckedSelectAllCameras", CultureInfo.GetCultureInfo(StringConstants.DefaultLanguageCode))
+                : Localization.ResourceManager.GetString("ClearedSelectAllCameras", CultureInfo.GetCultureInfo(StringConstants.DefaultLanguageCode)));
         
         return true;
     }

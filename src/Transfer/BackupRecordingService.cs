@@ -174,7 +174,8 @@ public class BackupRecordingService : GenericServiceBase<BackupRecordingService>
                            $"EndTime: {recording.EndTime}\n\t" +
                            $"TriggerStartTime: {recording.TriggerTime}");
             await transferRecordingService.TransferRecordingsAsync(recording, ct);
-            TelemetryData.TotalNumberOfRecordingsSent++;
+            // Uploads run concurrently, so the read and write of the count are taken together.
+            lock (TelemetryData) TelemetryData.TotalNumberOfRecordingsSent++;
         }
         catch (TransferRecordingException e)
         {

@@ -62,14 +62,14 @@ public class RecordedMediaService : GenericServiceBase<RecordedMediaService>, IR
     }
 
     /// <summary>
-    /// Looks up each not-uploaded recording with quality level zero on the server and stores the
-    /// level the server reports.
+    /// Looks up each not-uploaded recording of the camera with quality level zero on the server and
+    /// stores the level the server reports.
     /// </summary>
     public async Task UpdateQualityLevelOfRecordingsAsync(CameraEntity camera, CancellationToken ct)
     {
         try
         {
-            var recordedMedia = await this.GetRecordedMediaNotUploadedAsync();
+            var recordedMedia = await this.GetRecordedMediaNotUploadedBelongingToCameraAsync(camera.CameraId);
             var recordingsWithQualityLevelZero = recordedMedia.FindAll(recording => recording.QualityLevel == 0);
 
             foreach (var recording in recordingsWithQualityLevelZero)
@@ -91,9 +91,8 @@ public class RecordedMediaService : GenericServiceBase<RecordedMediaService>, IR
                 if (!recordedMedias.RecordingInfo.Any())
                 {
                     LogDebug($"No recordings found for {camera.Name} in interval {recording.StartTime} to {recording.EndTime}");
-                    // An empty reply ends the whole pass, so the remaining zero-level recordings
-                    // wait for the next call.
-                    return;
+                    // An empty reply skips only this recording; the next pass tries it again.
+                    continue;
                 }
                 // The match needs exact equality of start, end and trigger with the stored values.
                 // Without a match the level stays zero and the next pass tries again.
@@ -141,9 +140,9 @@ public class RecordedMediaService : GenericServiceBase<RecordedMediaService>, IR
         // Alignment runs on the unfiltered list, so an ongoing event still counts as the last of
         // its sequence. Finished events ahead of it then keep their own end times.
         SetRecordingsStartAndEndTimes(recordingsList, durationEventsList);
-        if (configuration.Config.InCarComponentInstalled)
+        if (!configuration.Config.InCarComponentInstalled)
         {
-            // With the in-car component installed, only completed events are stored.
+            // Without the in-car component, only completed events are stored.
             durationEventsList.RecordingInfo = durationEventsList.RecordingInfo.Where(d => d.IsOngoing == false);
         }
         if (durationEventsList.RecordingInfo.IsEmpty())

@@ -53,6 +53,7 @@ public sealed class RecordingData
     public DateTime EndTime { get; set; }
     public string Trigger { get; set; }
     public int QualityLevel { get; set; } = 1;
+    public bool Ongoing { get; set; }
 }
 
 /// <summary>
@@ -156,7 +157,7 @@ public static class AcsStandIn
             RecordingInfo = Find(data, request).Select(r => new
             {
                 SequenceId = new SequenceId { Id = r.Id }, CameraId = new CameraId { Id = r.CameraId }, RecordingTrigger = r.Trigger,
-                StartTime = r.StartTime.ToString(TimeFormat), EndTime = r.EndTime.ToString(TimeFormat), IsOngoing = false, r.QualityLevel,
+                StartTime = r.StartTime.ToString(TimeFormat), EndTime = r.EndTime.ToString(TimeFormat), IsOngoing = r.Ongoing, r.QualityLevel,
             })
         });
         app.MapGet(StringConstants.ExportRecordingUrl, (string cameraId, DateTime startTime, DateTime endTime) =>

@@ -23,6 +23,9 @@ public class SchedulerTimeTests
                 [
                     new TimeSlot { Weekday = DayOfWeek.Monday, StartTime = new TimeOnly(9, 0), EndTime = new TimeOnly(17, 0) },
                     new TimeSlot { Weekday = DayOfWeek.Tuesday, StartTime = new TimeOnly(9, 0), EndTime = new TimeOnly(17, 0) },
+                    // Stored later slot first.
+                    new TimeSlot { Weekday = DayOfWeek.Wednesday, StartTime = new TimeOnly(14, 0), EndTime = new TimeOnly(16, 0) },
+                    new TimeSlot { Weekday = DayOfWeek.Wednesday, StartTime = new TimeOnly(9, 0), EndTime = new TimeOnly(12, 0) },
                 ],
                 Overrides = overrides.ToList(),
             }
@@ -34,7 +37,11 @@ public class SchedulerTimeTests
     public void TooEarlyWaitsForTheSlotStart() => Assert.Equal(TimeSpan.FromHours(1), TimeUntilNextRun(14, 8, 0));
 
     [Fact]
-    public void InsideASlotRunsAtTheNextFullHour() => Assert.Equal(TimeSpan.FromMinutes(23), TimeUntilNextRun(14, 10, 37));
+    public void InsideASlotRunsAtTheNextFullHour()
+    {
+        Assert.Equal(TimeSpan.FromMinutes(23), TimeUntilNextRun(14, 10, 37));
+        Assert.Equal(TimeSpan.FromMinutes(30), TimeUntilNextRun(16, 10, 30));
+    }
 
     [Fact]
     public void AfterTheLastSlotRunsAtTheNextDaysSlot() => Assert.Equal(TimeSpan.FromHours(15), TimeUntilNextRun(14, 18, 0));
@@ -48,6 +55,9 @@ public class SchedulerTimeTests
             TimeSlots = [new TimeSlot { Weekday = DayOfWeek.Monday, StartTime = new TimeOnly(12, 0), EndTime = new TimeOnly(14, 0) }],
         };
         Assert.Equal(TimeSpan.FromMinutes(90), TimeUntilNextRun(14, 12, 30, lunch));
+        // A Thursday, which has no weekly slots.
+        lunch.ActiveDate = new DateOnly(2026, 12, 17);
+        Assert.Equal(TimeSpan.FromMinutes(90), TimeUntilNextRun(17, 12, 30, lunch));
     }
 
     [Fact]

@@ -17,7 +17,7 @@ public class StartTests
     public async Task TheServiceStartsAgainstTheStandIns()
     {
         var (local, _) = await StandIns.StartedAsync();
-        // Started as Program.Main starts it; never stopped, since a stopping SrPlugin ends the process.
+        // Started as Program.Main starts it, and stopped at the end as the service manager stops it.
         var host = StandIns.ProgramHost();
         await (Task)typeof(Program).GetMethod("CreateDbIfNotExistsAsync", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [host])!;
         await host.StartAsync();
@@ -36,5 +36,9 @@ public class StartTests
         (await acs.PostAsync(local.Urls.Single() + "/StandIn/Events", new StringContent(
             """[{"EventName":"TelemetrySettingsChanged","EventData":{"IsEnabled":true}}]""", Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
         await StandIns.WaitUntil(() => configuration.MaySendTelemetryData, 30);
+
+        // A stop during long polling ends the service as cancelled, not the process.
+        await host.StopAsync();
+        Assert.True(host.Services.GetServices<IHostedService>().OfType<SrPlugin>().Single().ExecuteTask!.IsCanceled);
     }
 }

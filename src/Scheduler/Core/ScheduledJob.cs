@@ -38,6 +38,14 @@ internal sealed class ScheduledJob : JobBase
             var getCurrentDaySchedules =
                  CurrentSchedule.TimeSlots.Where(s => s.Weekday == nextRunTime.DayOfWeek);
 
+            // An override for the date takes precedence, even on a weekday with no slots, but it
+            // only returns when the override slot is runnable at nextRunTime; otherwise the weekly
+            // slots are used.
+            if (IsScheduledOverriden(nextRunTime, out var nextRunTimeIsNotOverridable))
+            {
+                return nextRunTimeIsNotOverridable;
+            }
+
             //If no schedule exists for current weekday we skip to another day. 
             if (getCurrentDaySchedules.IsEmpty())
             {
@@ -45,16 +53,8 @@ internal sealed class ScheduledJob : JobBase
                 continue;
             }
             
-            
-            // An override for the date takes precedence, but it only returns when the override
-            // slot is runnable at nextRunTime; otherwise the weekly slots are used.
-            if (IsScheduledOverriden(nextRunTime, out var nextRunTimeIsNotOverridable))
-            {
-                return nextRunTimeIsNotOverridable;
-            }
-            
-            //We filter out schedule for current day
-            var timeSlots = new Queue<TimeSlot>(getCurrentDaySchedules);
+            //We filter out schedule for current day, earliest slot first
+            var timeSlots = new Queue<TimeSlot>(getCurrentDaySchedules.OrderBy(s => s.StartTime));
 
            
 
