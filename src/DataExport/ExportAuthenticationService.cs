@@ -26,14 +26,12 @@ namespace Landanix.Plugin.DataExport
         /// </summary>
         public async Task<bool> AuthenticateAsync(string remoteServerUri, string authenticationHeader, CancellationToken ct)
         {
-            bool isSuccessful = await TryGetAuthenticateExportServerAsync(remoteServerUri, authenticationHeader, ct);
-            return isSuccessful;
+            return await TryGetAuthenticateExportServerAsync(remoteServerUri, authenticationHeader, ct);
         }
 
         public async Task<bool> AuthenticateAsync(CancellationToken ct)
         {
-            var isSuccessful = await TryGetAuthenticateExportServerAsync(configuration.Config.RemoteServerUri, configuration.Config.AuthHeaderValue, ct);
-            return isSuccessful;
+            return await TryGetAuthenticateExportServerAsync(configuration.Config.RemoteServerUri, configuration.Config.AuthHeaderValue, ct);
         }
 
         /// <summary>

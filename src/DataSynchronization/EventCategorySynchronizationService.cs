@@ -145,12 +145,11 @@ namespace Landanix.Plugin.DataSynchronization
             // Throws FormatException when the remote id is not a GUID. SynchronizeAsync catches it
             // and reports failure.
             var eventCategoryId = Guid.Parse(remoteEventCategory.Id);
-            var isSuccessful = await eventCategoryService.CreateEventCategoryAsync(eventCategoryId, 
-                                                                                   remoteEventCategory.Name, 
-                                                                                   remoteEventCategory.Color, 
-                                                                                   remoteEventCategory.KeepTimeInDays, 
-                                                                                   ct);
-            return isSuccessful;
+            return await eventCategoryService.CreateEventCategoryAsync(eventCategoryId, 
+                                                                       remoteEventCategory.Name, 
+                                                                       remoteEventCategory.Color, 
+                                                                       remoteEventCategory.KeepTimeInDays, 
+                                                                       ct);
         }
 
         /// <summary>

@@ -120,8 +120,7 @@ public class LongPollingService : GenericServiceBase<LongPollingService>, ILongP
     {
         try
         {
-            var task = await _taskCompletion.Task;
-            return task;
+            return await _taskCompletion.Task;
         }
         finally
         {

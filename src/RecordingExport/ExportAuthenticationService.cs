@@ -21,8 +21,7 @@ public class ExportAuthenticationService(
 
     public async Task<bool> AuthenticateAsync(string remoteIpAddress, int remotePort, string authenticationHeader, CancellationToken ct)
     {
-        var value = await TryGetAuthenticateExportServerAsync(remoteIpAddress, remotePort, authenticationHeader, ct);
-        return value;
+        return await TryGetAuthenticateExportServerAsync(remoteIpAddress, remotePort, authenticationHeader, ct);
     }
 
     /// <summary>
@@ -30,8 +29,7 @@ public class ExportAuthenticationService(
     /// </summary>
     public async Task<bool> AuthenticateAsync(CancellationToken ct)
     {
-        var value = await TryGetAuthenticateExportServerAsync(configuration.Config.UploadIp, configuration.Config.UploadPort, configuration.Config.AuthHeaderValue, ct);
-        return value;
+        return await TryGetAuthenticateExportServerAsync(configuration.Config.UploadIp, configuration.Config.UploadPort, configuration.Config.AuthHeaderValue, ct);
     }
 
     /// <summary>

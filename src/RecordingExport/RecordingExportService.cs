@@ -48,9 +48,7 @@ public class RecordingExportService(
         };
 
         var content = httpClientFactory.GetStringContentData(string.Empty);
-        var response = await httpClientFactory.PostAsync(StringConstants.AddVirtualCamera + cameraId, content, httpRequestHeaders, ct);
-
-        return response;
+        return await httpClientFactory.PostAsync(StringConstants.AddVirtualCamera + cameraId, content, httpRequestHeaders, ct);
     }
 
     public async Task<HttpResponseMessage> UploadRecordingAsync(Stream recordingStream, string containerId, string fileName, string? startTime, string? stopTime, string recordingTrigger, CancellationToken ct)

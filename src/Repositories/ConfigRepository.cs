@@ -21,9 +21,8 @@ namespace Landanix.Plugin.Repositories
         public async Task<Config> GetConfigEntityFromIdAsync(long id)
         {
             await using DatabaseContext context = databaseContextFactory.CreateDbContext();
-            Config config = await context.Config.FindAsync(id);
             // Returns null when no row has this id.
-            return DatabaseHelper.IsNull(config) ? null : config;
+            return await context.Config.FindAsync(id);
         }
 
         public async Task<bool> UpdateConfigAsync(Config config)

@@ -32,8 +32,7 @@ public class RecordedMediaService : GenericServiceBase<RecordedMediaService>, IR
 
     public async Task<List<RecordedMediaEntity>> GetRecordedMediaAsync()
     {
-        var recordedMedia = await recordedMediaRepository.GetRecordedMediaAsync();
-        return recordedMedia;
+        return await recordedMediaRepository.GetRecordedMediaAsync();
     }
 
     public async Task<List<RecordedMediaEntity>> GetRecordedMediaNotUploadedAsync()
@@ -51,14 +50,12 @@ public class RecordedMediaService : GenericServiceBase<RecordedMediaService>, IR
 
     public async Task<bool> UpdateRecordedMediaAsync(RecordedMediaEntity recordedMediaEntity)
     {
-        var updateRecordedMediaAsync = await recordedMediaRepository.UpdateRecordedMediaAsync(recordedMediaEntity);
-        return updateRecordedMediaAsync;
+        return await recordedMediaRepository.UpdateRecordedMediaAsync(recordedMediaEntity);
     }
 
     public async Task<bool> RemoveRecordedMediaAsync(long id)
     {
-        var removeRecordedMediaAsync = await recordedMediaRepository.RemoveRecordedMediaAsync(id);
-        return removeRecordedMediaAsync;
+        return await recordedMediaRepository.RemoveRecordedMediaAsync(id);
     }
 
     /// <summary>
@@ -84,7 +81,7 @@ public class RecordedMediaService : GenericServiceBase<RecordedMediaService>, IR
 
                 // A missing body throws FormatException, which the JsonException handler does not
                 // catch, so it reaches the caller.
-                if (recordedMedias is not { } || recordedMediaInformation is null)
+                if (recordedMedias is null || recordedMediaInformation is null)
                 {
                     throw new FormatException("No body found in response");
                 }
@@ -158,8 +155,7 @@ public class RecordedMediaService : GenericServiceBase<RecordedMediaService>, IR
     {
         try
         {
-            var getRecordingsResponse = await HttpClientFactory.PostAsync<RecordedMedia, RecordingsRequest>(StringConstants.GetRecordedMediaUrl, recordingsRequest, ct);
-            return getRecordingsResponse;
+            return await HttpClientFactory.PostAsync<RecordedMedia, RecordingsRequest>(StringConstants.GetRecordedMediaUrl, recordingsRequest, ct);
         }
         catch (JsonException e)
         {
@@ -172,8 +168,7 @@ public class RecordedMediaService : GenericServiceBase<RecordedMediaService>, IR
     {
         try
         {
-            var getDurationEventsResponse = await HttpClientFactory.PostAsync<Recordings, RecordingsRequest>(StringConstants.GetRecordingsUrl, recordingsRequest, ct);
-            return getDurationEventsResponse;
+            return await HttpClientFactory.PostAsync<Recordings, RecordingsRequest>(StringConstants.GetRecordingsUrl, recordingsRequest, ct);
         }
         catch (JsonException e)
         {
@@ -242,8 +237,6 @@ public class RecordedMediaService : GenericServiceBase<RecordedMediaService>, IR
     private async Task PopulateRecordedMediaDatabaseAsync(RecordedMediaEntity recordedMediaEntity)
     {
         await recordedMediaRepository.AddRecordedMediaAsync(recordedMediaEntity);
-        return;
-
     }
 
     /// <summary>

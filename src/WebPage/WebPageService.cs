@@ -65,9 +65,8 @@ internal class WebPageService : GenericServiceBase<WebPageService>, IWebPageServ
     {
         // The server's boolean answer is returned unchanged; HTTP failures propagate as
         // HttpRequestException.
-        var response = await HttpClientFactory.PostAsync<bool, AddWebPageRequest>(
+        return await HttpClientFactory.PostAsync<bool, AddWebPageRequest>(
             StringConstants.WebPageFacade + "AddWebPage", webPage, ct);
-        return response;
     }
 
     /// <summary>
@@ -88,8 +87,7 @@ internal class WebPageService : GenericServiceBase<WebPageService>, IWebPageServ
             }
         };
 
-        var response = await HttpClientFactory.PostAsync<bool, RemoveWebPageRequest>(
+        return await HttpClientFactory.PostAsync<bool, RemoveWebPageRequest>(
             StringConstants.WebPageFacade + "RemoveWebPage", webPage, ct);
-        return response;
     }
 }
