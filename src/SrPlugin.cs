@@ -200,8 +200,8 @@ public class SrPlugin : BackgroundService
         }
 
         // This can take about 10 minutes before it gives up.
-        var eventSessionToken = await GetLocalEventSessionTokenAsync();
-        if (!eventSessionToken)
+        var eventSessionTokenFound = await GetLocalEventSessionTokenAsync();
+        if (!eventSessionTokenFound)
         {
             logger.LogError("Failed to get event session token id from ACS.");
             return false;

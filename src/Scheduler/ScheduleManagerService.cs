@@ -40,7 +40,7 @@ public sealed class ScheduleManagerService
     public Task StartScheduleAsync(Schedule schedule, Func<CancellationToken, Task> executeJobProvider, CancellationToken ct)
     {
         JobBase job = ScheduleTyperHelper.IsAlwaysSchedule(schedule.Name) ? new AlwaysScheduleJob(dateTime, logger)
-            : ScheduleTyperHelper.IsScheduledType(schedule.Name) || ScheduleTyperHelper.CustomScheduleType(schedule.Type) ? new ScheduledJob(dateTime, logger)
+            : ScheduleTyperHelper.IsScheduledType(schedule.Name) || ScheduleTyperHelper.IsCustomScheduleType(schedule.Type) ? new ScheduledJob(dateTime, logger)
             : new NeverScheduleJob(dateTime, logger);
         job.CurrentSchedule = schedule;
         job.ExecuteJobProvider = executeJobProvider;

@@ -121,8 +121,8 @@ public class BackupRecordingService : GenericServiceBase<BackupRecordingService>
         var uploadedMediaList = allRecordedMedia.FindAll(r => r.RecordingUploaded == 1);
         // Uploaded entries are removed once their start is over 30 days old; pending ones are
         // never removed here.
-        var expiredUploadedMediaList = uploadedMediaList.FindAll(recordedMediaDatabase =>
-            recordedMediaDatabase.StartTime.AddDays(NumberOfDaysToSaveUploadedRecordingsInDatabase) <
+        var expiredUploadedMediaList = uploadedMediaList.FindAll(uploadedMedia =>
+            uploadedMedia.StartTime.AddDays(NumberOfDaysToSaveUploadedRecordingsInDatabase) <
             DateTime.UtcNow);
         foreach (var expiredUploadedMedia in expiredUploadedMediaList)
         {

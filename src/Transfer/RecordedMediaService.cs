@@ -76,16 +76,16 @@ public class RecordedMediaService : GenericServiceBase<RecordedMediaService>, IR
                 var getRecordedMediaResponseTask = HttpClientFactory.PostAsync<RecordedMedia, RecordingsRequest>(StringConstants.GetRecordedMediaUrl, recordingsRequest, ct);
                 var getRecordingsResponseTask = HttpClientFactory.PostAsync<Recordings, RecordingsRequest>(StringConstants.GetRecordingsUrl, recordingsRequest, ct);
                 await Task.WhenAll(getRecordedMediaResponseTask, getRecordingsResponseTask);
-                var recordedMediaInformation = await getRecordedMediaResponseTask;
-                var recordedMedias = await getRecordingsResponseTask;
+                var recordingsList = await getRecordedMediaResponseTask;
+                var durationEventsList = await getRecordingsResponseTask;
 
                 // A missing body throws FormatException, which the JsonException handler does not
                 // catch, so it reaches the caller.
-                if (recordedMedias is null || recordedMediaInformation is null)
+                if (durationEventsList is null || recordingsList is null)
                 {
                     throw new FormatException("No body found in response");
                 }
-                if (!recordedMedias.RecordingInfo.Any())
+                if (!durationEventsList.RecordingInfo.Any())
                 {
                     LogDebug($"No recordings found for {camera.Name} in interval {recording.StartTime} to {recording.EndTime}");
                     // An empty reply skips only this recording; the next pass tries it again.
@@ -93,8 +93,8 @@ public class RecordedMediaService : GenericServiceBase<RecordedMediaService>, IR
                 }
                 // The match needs exact equality of start, end and trigger with the stored values.
                 // Without a match the level stays zero and the next pass tries again.
-                var recordingInfo = recordedMedias.RecordingInfo.FirstOrDefault(r => r.StartTime == recording.StartTime && r.EndTime == recording.EndTime && r.RecordingTrigger == recording.RecordingTrigger);
-                var recordedMediaInfo = recordedMediaInformation.RecordingInfo.FirstOrDefault(t => t.RecordingId == recordingInfo?.SequenceId.Id);
+                var recordingInfo = durationEventsList.RecordingInfo.FirstOrDefault(r => r.StartTime == recording.StartTime && r.EndTime == recording.EndTime && r.RecordingTrigger == recording.RecordingTrigger);
+                var recordedMediaInfo = recordingsList.RecordingInfo.FirstOrDefault(t => t.RecordingId == recordingInfo?.SequenceId.Id);
 
                 if (recordedMediaInfo == null)
                 {

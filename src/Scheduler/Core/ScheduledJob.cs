@@ -35,26 +35,26 @@ internal sealed class ScheduledJob : JobBase
         while (true)
         {
                       
-            var getCurrentDaySchedules =
+            var currentDayTimeSlots =
                  CurrentSchedule.TimeSlots.Where(s => s.Weekday == nextRunTime.DayOfWeek);
 
             // An override for the date takes precedence, even on a weekday with no slots, but it
             // only returns when the override slot is runnable at nextRunTime; otherwise the weekly
             // slots are used.
-            if (IsScheduledOverriden(nextRunTime, out var nextRunTimeIsNotOverridable))
+            if (IsScheduleOverridden(nextRunTime, out var timeUntilOverrideRun))
             {
-                return nextRunTimeIsNotOverridable;
+                return timeUntilOverrideRun;
             }
 
             //If no schedule exists for current weekday we skip to another day. 
-            if (getCurrentDaySchedules.IsEmpty())
+            if (currentDayTimeSlots.IsEmpty())
             {
                 nextRunTime = nextRunTime.NextDay().ClearHourAndMinutesAndSeconds();
                 continue;
             }
             
             //We filter out schedule for current day, earliest slot first
-            var timeSlots = new Queue<TimeSlot>(getCurrentDaySchedules.OrderBy(s => s.StartTime));
+            var timeSlots = new Queue<TimeSlot>(currentDayTimeSlots.OrderBy(s => s.StartTime));
 
            
 
@@ -63,16 +63,16 @@ internal sealed class ScheduledJob : JobBase
             while (!foundNextRunTimeForScheduleTimeSlot)
             {
                 //We just peek first item and if schedule has just one time slot,we don't remove it from the queue so we can test other conditions
-                var getCurrentDaySchedule = timeSlots.Count == 1 ? timeSlots.Peek() : timeSlots.Dequeue();
+                var currentTimeSlot = timeSlots.Count == 1 ? timeSlots.Peek() : timeSlots.Dequeue();
                 // With one slot left it was peeked, not dequeued, so this is true; with more, it
                 // compares against the next queued slot.
-                var isLastTimeSlot = getCurrentDaySchedule == timeSlots.Peek();
+                var isLastTimeSlot = currentTimeSlot == timeSlots.Peek();
                 // Calculate the duration until the next scheduled time
-                var timeOfDayRunnableCalculator = new TimeOfDayRunnableCalculator(getCurrentDaySchedule);
+                var timeOfDayRunnableCalculator = new TimeOfDayRunnableCalculator(currentTimeSlot);
 
-                var handleTimeSlotStatuses = HandleTimeSlotStatuses(timeOfDayRunnableCalculator, nextRunTime, getCurrentDaySchedule, out var updatedNextRunTime);
+                var timeSlotStatus = HandleTimeSlotStatuses(timeOfDayRunnableCalculator, nextRunTime, currentTimeSlot, out var updatedNextRunTime);
 
-                switch (handleTimeSlotStatuses)
+                switch (timeSlotStatus)
                 {
                     case TimeOfDayRunnable.CanRun:
                     {
@@ -99,7 +99,7 @@ internal sealed class ScheduledJob : JobBase
                     {
                         // Jumps to the slot start on the same date, so the next pass reports
                         // CanRun at exactly StartTime.
-                        nextRunTime = nextRunTime.Date.SetNewTime(getCurrentDaySchedule.StartTime);
+                        nextRunTime = nextRunTime.Date.SetNewTime(currentTimeSlot.StartTime);
                         foundNextRunTimeForScheduleTimeSlot = true;
                         break;
                     }
@@ -112,7 +112,7 @@ internal sealed class ScheduledJob : JobBase
     
 
     private TimeOfDayRunnable HandleTimeSlotStatuses(TimeOfDayRunnableCalculator timeOfDayRunnableCalculator, DateTime nextRunTime,
-        TimeSlot getCurrentDaySchedule, out DateTime updatedNextRunTime)
+        TimeSlot currentTimeSlot, out DateTime updatedNextRunTime)
     {
         var timeSlotStatus = timeOfDayRunnableCalculator.Calculate(nextRunTime);
         updatedNextRunTime = nextRunTime;
@@ -121,7 +121,7 @@ internal sealed class ScheduledJob : JobBase
         {
             // An exact match with StartTime is returned unchanged, so a time moved to the slot
             // start by TooEarly runs as is.
-            if (TimeOnly.FromDateTime(nextRunTime).Ticks == getCurrentDaySchedule.StartTime.Ticks)
+            if (TimeOnly.FromDateTime(nextRunTime).Ticks == currentTimeSlot.StartTime.Ticks)
             {
                 Logger.LogInformation($"Found next runtime: {nextRunTime} with schedule");
                 updatedNextRunTime = nextRunTime;
@@ -136,7 +136,7 @@ internal sealed class ScheduledJob : JobBase
             if (nextRunTime.Date > ScheduledDateTime.GetCurrentDateTime().Date)
             {
                 nextRunTime = nextRunTime.ClearHourAndMinutesAndSeconds();
-                nextRunTime = nextRunTime.Date.SetNewTime(getCurrentDaySchedule.StartTime);
+                nextRunTime = nextRunTime.Date.SetNewTime(currentTimeSlot.StartTime);
             }
 
             //If schedule for today just increase hour if we are passed time slot start time.
@@ -153,7 +153,7 @@ internal sealed class ScheduledJob : JobBase
                         if (timeOfDayRunnableCalculator.Calculate(nextRunTime) == TimeOfDayRunnable.TooLate)
                         {
                             nextRunTime = nextRunTime.ClearHourAndMinutesAndSeconds();
-                            nextRunTime = nextRunTime.Date.SetNewTime(getCurrentDaySchedule.EndTime);
+                            nextRunTime = nextRunTime.Date.SetNewTime(currentTimeSlot.EndTime);
                         }
                     }
                 }
@@ -166,20 +166,20 @@ internal sealed class ScheduledJob : JobBase
         return timeSlotStatus;
     }
 
-    private bool IsScheduledOverriden(DateTime nextRunTime, out TimeSpan nextRunTimeIsNotOverridable)
+    private bool IsScheduleOverridden(DateTime nextRunTime, out TimeSpan timeUntilOverrideRun)
     {
         
         //We first check if schedule is overridden
-        var getCurrentDayScheduleOverrides =
+        var currentDayOverride =
             CurrentSchedule.Overrides.FirstOrDefault(s =>
                 s.ActiveDate == DateOnly.FromDateTime(nextRunTime));
 
-        nextRunTimeIsNotOverridable = TimeSpan.Zero;
-        if (getCurrentDayScheduleOverrides != null)
+        timeUntilOverrideRun = TimeSpan.Zero;
+        if (currentDayOverride != null)
         {
             // Only the first time slot of an override is used; an override with no slots makes
             // First throw.
-            var overrideTimeSlot = getCurrentDayScheduleOverrides.TimeSlots.First();
+            var overrideTimeSlot = currentDayOverride.TimeSlots.First();
             var timeOfDayRunnableCalculator = new TimeOfDayRunnableCalculator(overrideTimeSlot);
             
             var status = timeOfDayRunnableCalculator.Calculate(nextRunTime);
@@ -190,7 +190,7 @@ internal sealed class ScheduledJob : JobBase
                 // 18:45 gives 18:45 today.
                 nextRunTime = nextRunTime.Date.AddHours(overrideTimeSlot.EndTime.Hour).AddMinutes(overrideTimeSlot.EndTime.Minute);
                 Logger.LogWarning($"Found next runtime too: {nextRunTime} with schedule");
-                nextRunTimeIsNotOverridable =
+                timeUntilOverrideRun =
                     TimeSpan.FromTicks(nextRunTime.Ticks - ScheduledDateTime.GetCurrentDateTime().Ticks);
                 return true;
             }

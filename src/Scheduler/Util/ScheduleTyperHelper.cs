@@ -10,7 +10,7 @@ namespace Landanix.Plugin.Scheduler.Util
         /// </summary>
         public static bool IsAlwaysSchedule(string scheduleName) => string.Equals(scheduleName, StringConstants.AlwaysSchedule, StringComparison.OrdinalIgnoreCase);
         public static bool IsNeverSchedule(string scheduleName) => string.Equals(scheduleName, StringConstants.NeverSchedule, StringComparison.OrdinalIgnoreCase);
-        public static bool CustomScheduleType(string scheduleType) => string.Equals(scheduleType, StringConstants.CustomScheduleType, StringComparison.OrdinalIgnoreCase);
+        public static bool IsCustomScheduleType(string scheduleType) => string.Equals(scheduleType, StringConstants.CustomScheduleType, StringComparison.OrdinalIgnoreCase);
         /// <summary>
         /// True for any of the three named timed schedules; any other name, including null, gives
         /// false.
