@@ -30,11 +30,9 @@ using Landanix.Plugin.Telemetry;
 using Landanix.Plugin.Telemetry.Model;
 using Landanix.Plugin.Transfer;
 using Landanix.Plugin.WebPage;
-using HandleEventsService = Landanix.Plugin.Events.HandleEventsService;
 using Landanix.Plugin.Common;
 using Landanix.Plugin.Connections.Extensions;
 using Landanix.Plugin.Progress;
-using IDateTime = Landanix.Plugin.Scheduler.Core.IDateTime;
 
 namespace Landanix.Plugin;
 

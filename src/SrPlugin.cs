@@ -1,4 +1,5 @@
 using System.Configuration;
+using System.Globalization;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Landanix.Plugin.Camera;
@@ -9,13 +10,11 @@ using Landanix.Plugin.DataExport;
 using Landanix.Plugin.DataSynchronization;
 using Landanix.Plugin.Events;
 using Landanix.Plugin.Logging;
+using Landanix.Plugin.Properties;
 using Landanix.Plugin.Scheduler;
 using Landanix.Plugin.Telemetry;
 using Landanix.Plugin.Telemetry.Model;
 using Landanix.Plugin.WebPage;
-using CultureInfo = System.Globalization.CultureInfo;
-using Localization = Landanix.Plugin.Properties.Localization;
-using TaskCanceledException = System.Threading.Tasks.TaskCanceledException;
 
 namespace Landanix.Plugin;
 

@@ -11,7 +11,6 @@ using Landanix.Plugin.Connections;
 using Landanix.Plugin.Logging;
 using Landanix.Plugin.Properties;
 using Landanix.Plugin.Repositories;
-using CameraEntity = Landanix.Plugin.Common.JsonObjects.CameraEntity;
 using Range = Landanix.Plugin.Common.JsonObjects.Range;
 
 namespace Landanix.Plugin.Camera;

@@ -13,8 +13,6 @@ using Landanix.Plugin.Connections;
 using Landanix.Plugin.Logging;
 using Landanix.Plugin.Properties;
 using Landanix.Plugin.Repositories;
-using File = System.IO.File;
-using JsonException = System.Text.Json.JsonException;
 
 namespace Landanix.Plugin.Configuration;
 

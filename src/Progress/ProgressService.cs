@@ -7,7 +7,6 @@ using System;
 using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
-using Event = Landanix.Plugin.Common.JsonObjects.Event;
 
 using Landanix.Plugin.Events;
 using Landanix.Plugin.Scheduler;
